@@ -1,0 +1,2 @@
+namespace AlriZo;
+internal static class Program { [STAThread] static void Main(){ ApplicationConfiguration.Initialize(); Application.Run(new Form1()); } }
