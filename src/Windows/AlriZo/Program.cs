@@ -55,6 +55,7 @@ internal sealed class Form1 : Form
         split.Panel2.Controls.Add(log);
         Controls.Add(split);
         Controls.Add(diagnosticsBar);
+        Controls.Add(new StatusStrip { Items = { status } });
         Controls.Add(menu);
         MainMenuStrip = menu;
         diagnosticsBar.Controls.Add(navigationButton);

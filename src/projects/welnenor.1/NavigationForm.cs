@@ -19,6 +19,9 @@ internal class NavigationForm : Form
     private readonly Button closeButton = new NavigationButton();
     private SoftShadow? shadow;
     private bool shadowUnavailable;
+    private Size? dragOffset;
+    // Mono's Windows Forms has no Control.DeviceDpi; there it is 96.
+    private new int DeviceDpi => typeof(Control).GetProperty("DeviceDpi")?.GetValue(this) as int? ?? 96;
 
     [DllImport("user32.dll")] private static extern bool ReleaseCapture();
     [DllImport("user32.dll")] private static extern nint SendMessage(nint hwnd, int msg, nint wParam, nint lParam);
@@ -68,14 +71,26 @@ internal class NavigationForm : Form
         };
         titleBar.MouseDown += DragTitle;
         titleLabel.MouseDown += DragTitle;
+        titleBar.MouseMove += MoveTitle;
+        titleLabel.MouseMove += MoveTitle;
         Controls.Add(titleBar);
     }
 
     private void DragTitle(object? sender, MouseEventArgs e)
     {
         if (e.Button != MouseButtons.Left) return;
-        ReleaseCapture();
-        SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+        try
+        {
+            ReleaseCapture();
+            SendMessage(Handle, 0xA1, new IntPtr(2), IntPtr.Zero);
+        }
+        catch (EntryPointNotFoundException) { dragOffset = new Size(Cursor.Position - (Size)Location); }
+    }
+
+    // Where user32 has no window dragging (Mono), the title bar moves the window itself.
+    private void MoveTitle(object? sender, MouseEventArgs e)
+    {
+        if (dragOffset is Size offset && e.Button == MouseButtons.Left) Location = Cursor.Position - offset;
     }
 
     protected override void WndProc(ref Message m)
@@ -162,7 +177,7 @@ internal class NavigationForm : Form
         }
         shadow ??= new SoftShadow();
         try { shadow.Follow(this, ownerForm); }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or EntryPointNotFoundException or DllNotFoundException)
         {
             shadowUnavailable = true;
             shadow.Dispose();
@@ -250,6 +265,7 @@ internal sealed class NavigationButton : Button
     private bool hovered;
     private bool pressed;
     internal bool DrawCloseGlyph { get; set; }
+    private new int DeviceDpi => typeof(Control).GetProperty("DeviceDpi")?.GetValue(this) as int? ?? 96;
 
     internal NavigationButton()
     {

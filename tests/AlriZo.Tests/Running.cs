@@ -1,0 +1,68 @@
+using System.Reflection;
+using Microsoft.Web.WebView2.WinForms;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AlriZo.Tests;
+
+// The program as Program.Main starts it, on a UI thread of its own; the window is read through Form1's own fields.
+internal sealed class Running : IDisposable
+{
+    internal static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlriZoTest");
+    private readonly Thread thread;
+    internal Form1 Form { get; }
+
+    internal Running(bool keepLanguage = false, bool waitForCover = true)
+    {
+        if (!keepLanguage) File.Delete(Path.Combine(DataFolder, "language.txt"));
+        thread = new Thread(() => typeof(Form1).Assembly.EntryPoint!.Invoke(null, null));
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Form1? form = null;
+        Until(() => (form = Application.OpenForms.OfType<Form1>().FirstOrDefault()) != null, "Form1 açılmadı");
+        Form = form!;
+        if (waitForCover) Until(() => Status == "cover", "cover.swf yüklenmedi");
+    }
+
+    internal static void Until(Func<bool> done, string what, int seconds = 40)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException(what);
+            Thread.Sleep(100);
+        }
+    }
+
+    internal T On<T>(Func<T> read) => (T)Form.Invoke(read);
+    internal void On(Action act) => Form.Invoke(act);
+    internal static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+    internal T Field<T>(string name) => Field<T>(Form, name);
+    internal string Log => On(() => Field<TextBox>("log").Text);
+    internal string Status => On(() => Field<ToolStripStatusLabel>("status").Text);
+    internal void LogHas(string text) => Until(() => Log.Contains(text), "günlükte yok: " + text);
+
+    // Runs a script in the page as Form1 does, and gives back its JSON result.
+    internal string Script(string script)
+    {
+        var result = On(() => Field<WebView2>("browser").ExecuteScriptAsync(script));
+        Assert.True(result.Wait(TimeSpan.FromSeconds(40)), "betik yanıt vermedi");
+        return result.Result;
+    }
+
+    // A message box that the program shows: its caption, then it is closed as the No button does.
+    internal string Dialog()
+    {
+        Form? dialog = null;
+        Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not Form1 and not NavigationForm and not SoftShadow)) != null, "ileti kutusu açılmadı");
+        var caption = dialog!.Text;
+        dialog.Invoke(new Action(() => { dialog.DialogResult = DialogResult.No; dialog.Close(); }));
+        return caption;
+    }
+
+    public void Dispose()
+    {
+        if (thread.IsAlive) try { On(() => Form.Close()); } catch (InvalidOperationException) { }
+        Assert.True(thread.Join(TimeSpan.FromSeconds(40)), "program kapanmadı");
+    }
+}
