@@ -87,7 +87,7 @@ public sealed class CoreWebView2
             {
                 var navigation = new CoreWebView2NavigationStartingEventArgs(request.Url);
                 Raise(() => NavigationStarting?.Invoke(this, navigation));
-                if (navigation.Cancel) { await request.AbortAsync(); return; }
+                if (navigation.Cancel) { await request.AbortAsync(RequestAbortErrorCode.Aborted); return; }
             }
             if (filters.Any(f => f.IsMatch(request.Url)))
             {

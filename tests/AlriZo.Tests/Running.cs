@@ -5,19 +5,32 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace AlriZo.Tests;
 
-// The program as Program.Main starts it, on a UI thread of its own; the window is read through Form1's own fields.
+// The program as Program.Main starts it; the window is read through Form1's own fields.
+// Every start runs on one UI thread: Mono's WindowsFormsSynchronizationContext stays bound to the first one.
 internal sealed class Running : IDisposable
 {
     internal static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlriZoTest");
-    private readonly Thread thread;
+    private static readonly System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim> Starts = StartUiThread();
+    private readonly ManualResetEventSlim ended = new();
     internal Form1 Form { get; }
+
+    private static System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim> StartUiThread()
+    {
+        var starts = new System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim>();
+        var thread = new Thread(() =>
+        {
+            foreach (var ended in starts.GetConsumingEnumerable())
+                try { typeof(Form1).Assembly.EntryPoint!.Invoke(null, null); } finally { ended.Set(); }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return starts;
+    }
 
     internal Running(bool keepLanguage = false, bool waitForCover = true)
     {
         if (!keepLanguage) File.Delete(Path.Combine(DataFolder, "language.txt"));
-        thread = new Thread(() => typeof(Form1).Assembly.EntryPoint!.Invoke(null, null));
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        Starts.Add(ended);
         Form1? form = null;
         Until(() => (form = Application.OpenForms.OfType<Form1>().FirstOrDefault()) != null, "Form1 açılmadı");
         Form = form!;
@@ -50,19 +63,23 @@ internal sealed class Running : IDisposable
         return result.Result;
     }
 
+    private static Form? OpenDialog() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not Form1 and not NavigationForm and not SoftShadow);
+
     // A message box that the program shows: its caption, then it is closed as the No button does.
     internal string Dialog()
     {
-        Form? dialog = null;
-        Until(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not Form1 and not NavigationForm and not SoftShadow)) != null, "ileti kutusu açılmadı");
-        var caption = dialog!.Text;
+        Until(() => OpenDialog() != null, "ileti kutusu açılmadı");
+        var dialog = OpenDialog()!;
+        var caption = dialog.Text;
         dialog.Invoke(new Action(() => { dialog.DialogResult = DialogResult.No; dialog.Close(); }));
+        Until(() => OpenDialog() == null, "ileti kutusu kapanmadı");
         return caption;
     }
 
     public void Dispose()
     {
-        if (thread.IsAlive) try { On(() => Form.Close()); } catch (InvalidOperationException) { }
-        Assert.True(thread.Join(TimeSpan.FromSeconds(40)), "program kapanmadı");
+        while (OpenDialog() != null) Dialog();
+        if (!ended.IsSet) try { On(() => Form.Close()); } catch (InvalidOperationException) { }
+        Assert.True(ended.Wait(TimeSpan.FromSeconds(40)), "program kapanmadı");
     }
 }
