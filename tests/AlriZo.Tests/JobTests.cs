@@ -48,7 +48,7 @@ public class JobTests
         app.Script("FlashToExe_LoadSwf('../AlriZo.exe')");
         app.LogHas("Geçersiz SWF: ../AlriZo.exe");
         Assert.Equal("index", app.Status);
-        app.Script("FlashToExe_LoadSwf('exit')");
+        app.Script("setTimeout(() => FlashToExe_LoadSwf('exit'))");
         Running.Until(() => app.Form.IsDisposed, "pencere kapanmadı");
     }
 
@@ -96,6 +96,42 @@ public class JobTests
     }
 
     [Fact]
+    public void Navigation_OpensTogglesAddsGoesDeletesAndFollowsTheLanguage()
+    {
+        using var app = new Running();
+        app.PressF12();
+        app.On(() => app.Field<Button>("navigationButton").PerformClick());
+        var navigation = app.Field<NavigationForm>("navigation");
+        Running.Until(() => app.On(() => navigation.Visible), "navigasyon açılmadı");
+        Button Button(string name) => Running.Field<Button>(navigation, name);
+        var list = Running.Field<ListView>(navigation, "list");
+        string[] Rows() => app.On(() => list.Items.Cast<ListViewItem>().Select(i => i.Text + "/" + i.SubItems[1].Text).ToArray());
+        // The SWF's ExternalInterface.addCallback, as Ruffle sets it on the player element.
+        app.Script("const player = document.querySelector('ruffle-player'); let page = 4; Object.defineProperty(player, 'ExeToFlash_GetPage', { value: () => page, configurable: true });" +
+            "Object.defineProperty(player, 'ExeToFlash_GoToPage', { value: p => { page = p; return true; }, configurable: true })");
+        app.On(() => Button("add").PerformClick());
+        Running.Until(() => Rows().Length == 1, "yer imi eklenmedi");
+        app.On(() => Button("add").PerformClick());
+        Thread.Sleep(500);
+        Assert.Equal(["cover/4"], Rows());
+        Assert.True(app.On(() => list.Items[0].Selected));
+        app.On(() => ((ToolStripMenuItem)app.Field<MenuStrip>("menu").Items[0]).DropDownItems[1].PerformClick());
+        Running.Until(() => app.Status == "index", "index.swf yüklenmedi");
+        app.On(() => Button("go").PerformClick());
+        app.LogHas("Navigasyon: cover.swf, sayfa 4");
+        Assert.Matches("AÇ: index.swf / tr[\\s\\S]*AÇ: cover.swf / tr", app.Log);
+        app.Script("FlashToExe_ChangeLanguage('es')");
+        Running.Until(() => app.On(() => Button("add").Text) == "Añadir", "etiketler değişmedi");
+        Assert.Equal(["Navegación", "Sección", "Página"], app.On(() => new[] { navigation.Text, list.Columns[0].Text, list.Columns[1].Text }));
+        app.On(() => Button("remove").PerformClick());
+        Assert.Empty(Rows());
+        app.Script("FlashToExe_ShowNavigation()");
+        Running.Until(() => !app.On(() => navigation.Visible), "navigasyon kapanmadı");
+        app.Script("FlashToExe_ShowNavigation()");
+        Running.Until(() => app.On(() => navigation.Visible), "navigasyon yeniden açılmadı");
+    }
+
+    [Fact]
     public void NetworkBridge_AnswersOptionsRefusesOtherMethodsAndReportsFailures()
     {
         using var app = new Running();
@@ -112,7 +148,7 @@ public class JobTests
         var bar = app.Field<FlowLayoutPanel>("diagnosticsBar");
         app.Script("window.dispatchEvent(new KeyboardEvent('keydown', { key: 'F12' }))");
         Running.Until(() => app.On(() => bar.Visible && !app.Field<SplitContainer>("split").Panel2Collapsed), "tanılama çubuğu açılmadı");
-        app.On(() => typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(app.Form, [new KeyEventArgs(Keys.F12)]));
+        app.PressF12();
         Assert.False(app.On(() => bar.Visible));
     }
 

@@ -53,6 +53,7 @@ internal sealed class Running : IDisposable
     internal T Field<T>(string name) => Field<T>(Form, name);
     internal string Log => On(() => Field<TextBox>("log").Text);
     internal string Status => On(() => Field<ToolStripStatusLabel>("status").Text);
+    internal void PressF12() => On(() => typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Form, [new KeyEventArgs(Keys.F12)]));
     internal void LogHas(string text) => Until(() => Log.Contains(text), "günlükte yok: " + text);
 
     // Runs a script in the page as Form1 does, and gives back its JSON result.
