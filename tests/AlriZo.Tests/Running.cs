@@ -9,7 +9,14 @@ namespace AlriZo.Tests;
 // Every start runs on one UI thread: Mono's WindowsFormsSynchronizationContext stays bound to the first one.
 internal sealed class Running : IDisposable
 {
-    internal static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlriZoTest");
+    // The program's data folder (saved language, browser profile) under a folder of the tests' own, not the user's.
+    internal static readonly string DataFolder = TestDataFolder();
+    private static string TestDataFolder()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "AlriZo.Tests");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        return Directory.CreateDirectory(Path.Combine(home, "AlriZoTest")).FullName;
+    }
     private static readonly System.Collections.Concurrent.BlockingCollection<ManualResetEventSlim> Starts = StartUiThread();
     private readonly ManualResetEventSlim ended = new();
     internal Form1 Form { get; }
