@@ -177,7 +177,7 @@ internal class NavigationForm : Form
         }
         shadow ??= new SoftShadow();
         try { shadow.Follow(this, ownerForm); }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or EntryPointNotFoundException or DllNotFoundException)
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or EntryPointNotFoundException)
         {
             shadowUnavailable = true;
             shadow.Dispose();
