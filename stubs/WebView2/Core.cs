@@ -9,7 +9,7 @@ namespace Microsoft.Web.WebView2.Core;
 public class WebView2RuntimeNotFoundException(string message) : Exception(message);
 
 public enum CoreWebView2WebResourceContext { All }
-public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
+public enum CoreWebView2ProcessFailedKind { RenderProcessExited }
 
 public sealed class CoreWebView2Environment
 {
