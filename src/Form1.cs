@@ -46,7 +46,7 @@ internal sealed class Form1 : Form
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
-        files.Items.AddRange(Directory.GetFiles(Path.Combine(assetFolder, "files"), "*.swf").Select(Path.GetFileName).OrderBy(k => k).Cast<object>().ToArray());
+        files.Items.AddRange(Directory.GetFiles(Path.Combine(assetFolder, "files"), "*.swf").Select(Path.GetFileName).OrderBy(k => k).ToArray());
         files.SelectedItem = current;
         languages.Items.AddRange(new object[] { "tr", "en", "ru", "es" });
         languages.SelectedItem = language;
@@ -62,8 +62,8 @@ internal sealed class Form1 : Form
         navigationButton.Click += (_, _) => ShowNavigation();
         RefreshLanguageUi();
         open.Click += async (_, _) => await LoadSwf(files.SelectedItem?.ToString() ?? current);
-        ((Button)diagnosticsBar.Controls[3]).Click += async (_, _) => await LoadSwf("cover.swf");
-        ((Button)diagnosticsBar.Controls[4]).Click += async (_, _) => await LoadSwf("index.swf");
+        diagnosticsBar.Controls[3].Click += async (_, _) => await LoadSwf("cover.swf");
+        diagnosticsBar.Controls[4].Click += async (_, _) => await LoadSwf("index.swf");
         languages.SelectedIndexChanged += async (_, _) =>
         {
             if (suppressLanguageReload) return;
@@ -72,8 +72,8 @@ internal sealed class Form1 : Form
             RefreshLanguageUi();
             if (ready) await LoadSwf(current);
         };
-        ((Button)diagnosticsBar.Controls[5]).Click += (_, _) => { if (ready) browser.CoreWebView2.OpenDevToolsWindow(); };
-        ((Button)diagnosticsBar.Controls[6]).Click += (_, _) =>
+        diagnosticsBar.Controls[5].Click += (_, _) => { if (ready) browser.CoreWebView2.OpenDevToolsWindow(); };
+        diagnosticsBar.Controls[6].Click += (_, _) =>
         {
             using var dialog = new SaveFileDialog { Filter = "Metin dosyası|*.txt", FileName = "Ruffle-test.txt" };
             if (dialog.ShowDialog(this) == DialogResult.OK) File.WriteAllText(dialog.FileName, log.Text);

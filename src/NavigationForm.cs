@@ -16,7 +16,7 @@ internal class NavigationForm : Form
     private Image? titleTexture;
     private readonly Panel titleBar = new();
     private readonly Label titleLabel = new();
-    private readonly Button closeButton = new NavigationButton();
+    private readonly NavigationButton closeButton = new();
     private SoftShadow? shadow;
     private bool shadowUnavailable;
     private Size? dragOffset;
@@ -49,7 +49,7 @@ internal class NavigationForm : Form
         titleLabel.AutoEllipsis = true;
 
         closeButton.Text = "×";
-        ((NavigationButton)closeButton).DrawCloseGlyph = true;
+        closeButton.DrawCloseGlyph = true;
         closeButton.FlatStyle = FlatStyle.Flat;
         closeButton.FlatAppearance.BorderSize = 0;
         closeButton.BackColor = Color.FromArgb(235, 235, 233);
